@@ -65,6 +65,7 @@ namespace Costura
             return assembly;
         }
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             // Only resolutions that fail after this call reach the handler.
