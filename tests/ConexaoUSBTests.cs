@@ -35,8 +35,8 @@ namespace USBShared.Tests
         TipoEvento? ProximoEvento(int milissegundos = 15000) => eventos.TryTake(out var evento, milissegundos) ? evento : null;
 
         /// <summary>
-        /// Plugs the PABX in and waits until this instance reports it: until then the notifier's
-        /// firmware request shares ConexaoUSB's static reply with the test's commands.
+        /// Plugs the PABX in and waits until this instance reports it, so the notifier's firmware
+        /// request and its log lines are done before the test sends.
         /// </summary>
         Pabx Conecta()
         {

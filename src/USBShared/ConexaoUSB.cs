@@ -188,14 +188,17 @@ namespace USBShared
 
         /// <summary>
         /// Checks presence by opening the device and closing it again at once, without sending
-        /// anything.
+        /// anything. It holds EnviaComando's named mutex, so a command's device is not touched.
         /// </summary>
         public static bool DispositivoConectado()
         {
+            using Mutex mutex = new Mutex(false, "ConexaoUSBGarvania");
+            mutex.WaitOne();
             MyUsbDevice = UsbDevice.OpenUsbDevice(MyUsbFinder);
 
             if (MyUsbDevice == null)
             {
+                mutex.ReleaseMutex();
                 return false;
             }
 
@@ -207,6 +210,7 @@ namespace USBShared
 
             // Free usb resources
             UsbDevice.Exit();
+            mutex.ReleaseMutex();
             return true;
         }
 
@@ -223,7 +227,7 @@ namespace USBShared
                         // Arrival alone is not reported as connected. The device must answer this
                         // firmware request with "200 OK" within EnviaComando's three attempts.
                         String cmd = "GET /informacoes/firmware HTTP/1.1\r\n\r\n";
-                        resposta = EnviaComando(cmd);
+                        String resposta = EnviaComando(cmd);
                         if (!resposta.Contains("200 OK")) {
                             callbackNotifyEvent.Invoke(TipoEvento.DESCONECTADO);
                         } else
