@@ -119,7 +119,7 @@ namespace USBShared
 
                         // Write that line to the PABX.
                         byte[] tempdata = System.Text.Encoding.Default.GetBytes(str);
-                        if (writer.Transfer(tempdata, 0, tempdata.Length, (int)(15000), out bytesWritten) != ErrorCode.None) throw new Exception("Submit Async Read Failed.");
+                        if (writer.Transfer(tempdata, 0, tempdata.Length, 15000, out bytesWritten) != ErrorCode.None) throw new Exception("Submit Async Read Failed.");
 
                         // When the write length is an exact multiple of the packet size, such as
                         // 128 bytes with 64-byte packets, a zero-length packet follows so the
@@ -132,7 +132,7 @@ namespace USBShared
                         int bytesRead;
 
                         // Read from the PABX.
-                        if (reader.Transfer(readBuffer, 0, readBuffer.Length, (int)(15000), out bytesRead) != ErrorCode.None) throw new Exception("Submit Async Read Failed.");
+                        if (reader.Transfer(readBuffer, 0, readBuffer.Length, 15000, out bytesRead) != ErrorCode.None) throw new Exception("Submit Async Read Failed.");
 
                             // Overwrites the shared reply. If a later attempt throws, this earlier
                             // reply is the one that gets returned.
