@@ -112,13 +112,12 @@ namespace USBShared
                     UsbEndpointReader reader = MyUsbDevice.OpenEndpointReader(ReadEndpointID.Ep08);
                     UsbEndpointWriter writer = MyUsbDevice.OpenEndpointWriter(WriteEndpointID.Ep08);
 
-                    String str = comando;
-                    if (!string.IsNullOrEmpty(str))
+                    if (!string.IsNullOrEmpty(comando))
                     {
                         int bytesWritten;
 
                         // Write that line to the PABX.
-                        byte[] tempdata = System.Text.Encoding.Default.GetBytes(str);
+                        byte[] tempdata = System.Text.Encoding.Default.GetBytes(comando);
                         if (writer.Transfer(tempdata, 0, tempdata.Length, 15000, out bytesWritten) != ErrorCode.None) throw new Exception("Submit Async Read Failed.");
 
                         // When the write length is an exact multiple of the packet size, such as
